@@ -33,8 +33,8 @@ namespace quavevik.Data
             {
                 try
                 {
-                    // 计算下次预警时间（每天 stock_warn_time，如 14:10）
-                    var (h, m) = GetCheckTime();
+                    // 计算下次预警时间（每天 stock_warn_time，如 14:10）；未安装时无库可读，按默认 09:00
+                    var (h, m) = DbHelper.IsInstalled() ? GetCheckTime() : (9, 0);
                     // Scheduling uses BeijingTime, not the server's local clock.
                     var now = BeijingTime.Now;
                     var next = BeijingTime.Today.AddHours(h).AddMinutes(m);

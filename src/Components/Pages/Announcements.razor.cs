@@ -131,7 +131,7 @@ public class Announcements : ComponentBase
         siteName = Settings.Get("site_name", "锦鲤发卡");
         // Loaded once per component instance, so a new or hidden notice appears only after the
         // page is created again.
-        list = AnnouncementSvc.GetAll(onlyVisible: true);
+        list = AnnouncementSvc.GetAll(onlyShow: true);
 
         // 只有一条公告时默认展开，方便直接阅读
         if (list.Count == 1)

@@ -346,7 +346,7 @@ public class CardManage : ComponentBase
         var r = Cards.GetPageByProduct(ProductId.Value, currentPage, pageSize);
         cards = r.Items;
         totalCount = r.Total;
-        unsoldCount = r.Unsold;
+        unsoldCount = r.Stock;
         // 删除导致当前页为空时，回退到上一页
         while (cards.Count == 0 && totalCount > 0 && currentPage > 1)
         {
@@ -354,7 +354,7 @@ public class CardManage : ComponentBase
             r = Cards.GetPageByProduct(ProductId.Value, currentPage, pageSize);
             cards = r.Items;
             totalCount = r.Total;
-            unsoldCount = r.Unsold;
+            unsoldCount = r.Stock;
         }
     }
 

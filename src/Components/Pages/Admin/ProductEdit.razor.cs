@@ -41,7 +41,7 @@ public partial class ProductEdit
     /// <summary>将阶梯 JSON 转为可编辑文本：3#0.9 一行一个</summary>
     private static string TiersToText(string config)
         => string.Join("\n", ProductService.ParseTiers(config)
-            .Select(t => $"{t.qty}#{t.discount.ToString("0.##")}"));
+            .Select(t => $"{t.Qty}#{t.Discount.ToString("0.##")}"));
 
     /// <summary>将可编辑文本转为阶梯 JSON（格式非法的行忽略）</summary>
     private static string TextToTiers(string text)

@@ -37,7 +37,7 @@ public partial class Update
             updateContent = content;
 
         hasNew = Data.UpdateService.HasNewVersion(version);
-        var current = Data.UpdateService.AppVersion;
+        var current = Data.CyrebexConfig.CurrentVersion;
         checkResult = hasNew
             ? $"发现新版本：V{version}（当前 V{current}）" + (force ? "，该版本为强制更新" : "")
             : $"当前已是最新版本：V{version}" + (force ? "（服务器标记为强制更新）" : "");

@@ -1,0 +1,75 @@
+using Bunit;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using MySqlConnector;
+using quavevik.Data;
+
+namespace quavevik.Tests;
+
+/// <summary>
+/// One shop for the whole run, joined by its own Program. It starts uninstalled (the markers a
+/// previous run left are removed), answers GET / once, then is installed through InstallService
+/// into a fresh database, as /install does. Every later test runs behind that install.
+/// </summary>
+public sealed class ShopFixture : IDisposable
+{
+    public const string Database = "quavevik_test";
+
+    /// <summary>MariaDB server the tests use, from QUAVEVIK_TEST_MYSQL (set by .ci/run).</summary>
+    public static MySqlConnectionStringBuilder Server => new(
+        Environment.GetEnvironmentVariable("QUAVEVIK_TEST_MYSQL") ?? "Server=127.0.0.1;Port=3306;User ID=quavevik;Password=quavevik");
+
+    public WebApplicationFactory<Program> Factory { get; }
+    public InstallConfig Config { get; }
+    public HttpResponseMessage RootBeforeInstall { get; }
+    public (bool Ok, string Msg) InstallResult { get; }
+
+    public ShopFixture()
+    {
+        foreach (var dir in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
+            foreach (var name in new[] { "db.json", "_installed" })
+                File.Delete(Path.Combine(dir, name));
+        using (var conn = new MySqlConnection(Server.ConnectionString))
+        {
+            conn.Open();
+            using var cmd = new MySqlCommand($"DROP DATABASE IF EXISTS `{Database}`", conn);
+            cmd.ExecuteNonQuery();
+        }
+
+        var server = Server;
+        Config = new InstallConfig
+        {
+            DbHost = server.Server, DbPort = (int)server.Port, DbUser = server.UserID, DbPassword = server.Password,
+            DbName = Database, AdminUser = "boss", AdminPass = "secret123",
+        };
+        Factory = new WebApplicationFactory<Program>();
+        RootBeforeInstall = Client().GetAsync("/").GetAwaiter().GetResult();
+        InstallResult = Get<InstallService>().Install(Config);
+    }
+
+    public T Get<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
+
+    public HttpClient Client() => Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    /// <summary>A bUnit context whose components get their services from the shop's container.</summary>
+    public BunitContext Bunit()
+    {
+        var ctx = new BunitContext();
+        ctx.Services.AddFallbackServiceProvider(Factory.Services.CreateScope().ServiceProvider);
+        return ctx;
+    }
+
+    public MySqlConnection Db()
+    {
+        var b = Server;
+        b.Database = Database;
+        var conn = new MySqlConnection(b.ConnectionString);
+        conn.Open();
+        return conn;
+    }
+
+    public void Dispose() => Factory.Dispose();
+}
+
+[CollectionDefinition("shop")]
+public class ShopCollection : ICollectionFixture<ShopFixture> { }
