@@ -1,4 +1,5 @@
 using Bunit;
+using Dapper;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
@@ -66,6 +67,17 @@ public sealed class ShopFixture : IDisposable
         var conn = new MySqlConnection(b.ConnectionString);
         conn.Open();
         return conn;
+    }
+
+    /// <summary>A product of the test's own (uncategorised) with cards "{name}-卡1".. in stock.</summary>
+    public Product AddProduct(string name, decimal price, int cards, string tiers = "")
+    {
+        using var db = Db();
+        var id = db.ExecuteScalar<int>("INSERT INTO `product` (`code`,`name`,`price`,`tier_config`) VALUES (@code,@name,@price,@tiers); SELECT LAST_INSERT_ID();",
+            new { code = DbHelper.GenProductCode(db), name, price, tiers });
+        for (int i = 1; i <= cards; i++)
+            db.Execute("INSERT INTO `card` (`product_id`,`content`) VALUES (@id,@content)", new { id, content = $"{name}-卡{i}" });
+        return Get<ProductService>().GetById(id)!;
     }
 
     public void Dispose() => Factory.Dispose();

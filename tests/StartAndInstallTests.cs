@@ -22,7 +22,7 @@ public class StartAndInstallTests(ShopFixture shop)
         {
             Assert.Equal(9, db.ExecuteScalar<int>("SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA=DATABASE()"));
             Assert.Equal(4, db.ExecuteScalar<int>("SELECT COUNT(*) FROM `category`"));
-            Assert.Equal(8, db.ExecuteScalar<int>("SELECT COUNT(*) FROM `product`"));
+            Assert.Equal(8, db.ExecuteScalar<int>("SELECT COUNT(*) FROM (SELECT `product_id` FROM `card` GROUP BY `product_id` HAVING COUNT(*)=50) demo"));
             Assert.Equal("1", db.ExecuteScalar<string>("SELECT `v` FROM `setting` WHERE `k`='seed_done'"));
         }
         Assert.True(shop.Get<AdminService>().Verify("boss", "secret123"));

@@ -362,6 +362,10 @@ namespace quavevik.Data
             PRIMARY KEY (`id`),
             KEY `idx_created` (`created_at`)
         ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci");
+            // 与 EnsureDatabase 相同的补列，安装后无需重启即可下单
+            EnsureColumn(db, "orders", "coupon_code", "`coupon_code` VARCHAR(50) NOT NULL DEFAULT ''");
+            EnsureColumn(db, "orders", "discount_amount", "`discount_amount` DECIMAL(10,2) NOT NULL DEFAULT 0");
+            EnsureColumn(db, "product", "tier_config", "`tier_config` VARCHAR(500) NOT NULL DEFAULT ''");
             // Order matters. db.json and the _installed marker are written only after the schema
             // and seed succeed, so a failure part-way leaves IsInstalled false.
             SeedInstall(db, config);

@@ -60,7 +60,7 @@ public class OrderService
                     {
                         orderNo, productId, productName = p.Name, productCover = p.Cover,
                         quantity, amount, contact, payType,
-                        coupon = couponCodeUsed, discount, createdAt = BeijingTime.Now
+                        coupon = couponCodeUsed ?? "", discount, createdAt = BeijingTime.Now
                     });
                 created = true;
             }

@@ -62,9 +62,9 @@ public class ProductDetail : ComponentBase
         {
             if (product == null) return "";
             var tiers = ProductService.ParseTiers(product.TierConfig);
-            // Each tier shows its Qty and its Discount with up to two decimals and no trailing zeros.
-            // An empty tier list gives an empty hint, which hides the hint span.
-            return tiers.Count == 0 ? "" : string.Join(" · ", tiers.Select(t => $"满{t.Qty}件{t.Discount:0.##}折"));
+            // Each tier shows its Qty and its Discount in 折 (0.9 → 9折), as the admin's tier format
+            // reads. An empty tier list gives an empty hint, which hides the hint span.
+            return tiers.Count == 0 ? "" : string.Join(" · ", tiers.Select(t => $"满{t.Qty}件{t.Discount * 10:0.##}折"));
         }
     }
 
