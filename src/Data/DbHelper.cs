@@ -220,6 +220,20 @@ namespace quavevik.Data
 
             // 兼容老库：按需补列（code 先加同时回填，再加唯一索引）
             EnsureProductCode(db);
+            EnsureColumns(db);
+
+
+            // 旧库清理：库存预警默认时间早先从 09:05 改为 09:00，把仍是旧默认值的迁移过来
+            // （条件 v='09:05' 保证只动旧默认值，用户若手动改过就不覆盖）
+            db.Execute("UPDATE `setting` SET `v`='09:00' WHERE `k`='stock_warn_time' AND `v`='09:05'");
+
+            // 默认后台路径与示例数据
+            Seed(db);
+        }
+
+        // 安装与启动共用：按需补列
+        private static void EnsureColumns(MySqlConnection db)
+        {
             // Each call adds its column only when it is absent, so repeated startups are harmless.
             // ship_type, scope_type and target_id already exist in freshly created tables and are
             // added only to older ones.
@@ -229,14 +243,6 @@ namespace quavevik.Data
             EnsureColumn(db, "product", "ship_type", "`ship_type` VARCHAR(10) NOT NULL DEFAULT 'auto'");
             EnsureColumn(db, "coupon", "scope_type", "`scope_type` VARCHAR(10) NOT NULL DEFAULT 'all'");
             EnsureColumn(db, "coupon", "target_id", "`target_id` INT NOT NULL DEFAULT 0");
-
-
-            // 旧库清理：库存预警默认时间早先从 09:05 改为 09:00，把仍是旧默认值的迁移过来
-            // （条件 v='09:05' 保证只动旧默认值，用户若手动改过就不覆盖）
-            db.Execute("UPDATE `setting` SET `v`='09:00' WHERE `k`='stock_warn_time' AND `v`='09:05'");
-
-            // 默认后台路径与示例数据
-            Seed(db);
         }
 
         private static void EnsureColumn(MySqlConnection db, string table, string column, string ddl)
@@ -363,9 +369,7 @@ namespace quavevik.Data
             KEY `idx_created` (`created_at`)
         ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci");
             // 与 EnsureDatabase 相同的补列，安装后无需重启即可下单
-            EnsureColumn(db, "orders", "coupon_code", "`coupon_code` VARCHAR(50) NOT NULL DEFAULT ''");
-            EnsureColumn(db, "orders", "discount_amount", "`discount_amount` DECIMAL(10,2) NOT NULL DEFAULT 0");
-            EnsureColumn(db, "product", "tier_config", "`tier_config` VARCHAR(500) NOT NULL DEFAULT ''");
+            EnsureColumns(db);
             // Order matters. db.json and the _installed marker are written only after the schema
             // and seed succeed, so a failure part-way leaves IsInstalled false.
             SeedInstall(db, config);
