@@ -60,6 +60,10 @@ public sealed class ShopFixture : IDisposable
         return ctx;
     }
 
+    /// <summary>The captcha's text as a person reads it off the picture (an SVG data URI with one &lt;text&gt; per character).</summary>
+    public static string CaptchaText(AngleSharp.Dom.IElement img) => string.Concat(System.Text.RegularExpressions.Regex.Matches(
+        System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(img.GetAttribute("src")!.Split(',')[1])), ">(.)</text>").Select(m => m.Groups[1].Value));
+
     public MySqlConnection Db()
     {
         var b = Server;

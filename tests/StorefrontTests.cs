@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using Bunit;
 using Dapper;
 using Microsoft.AspNetCore.Components;
@@ -91,8 +90,7 @@ public class StorefrontTests(ShopFixture shop)
         Assert.Equal("验证码错误或已过期，请重新输入", page.Find(".alert-error").TextContent);
 
         // The captcha as a buyer reads it off its picture.
-        var svg = Encoding.UTF8.GetString(Convert.FromBase64String(page.Find(".captcha-img").GetAttribute("src")!.Split(',')[1]));
-        page.Find(".captcha-row input").Input(string.Concat(Regex.Matches(svg, ">(.)</text>").Select(m => m.Groups[1].Value)));
+        page.Find(".captcha-row input").Input(ShopFixture.CaptchaText(page.Find(".captcha-img")));
         await page.Find(".btn-buy").ClickAsync(new());
 
         var uri = ctx.Services.GetRequiredService<NavigationManager>().Uri;
