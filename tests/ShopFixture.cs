@@ -1,5 +1,4 @@
 using Bunit;
-using Dapper;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using MySqlConnector;
@@ -76,12 +75,10 @@ public sealed class ShopFixture : IDisposable
     /// <summary>A product of the test's own (uncategorised) with cards "{name}-卡1".. in stock.</summary>
     public Product AddProduct(string name, decimal price, int cards, string tiers = "")
     {
-        using var db = Db();
-        var id = db.ExecuteScalar<int>("INSERT INTO `product` (`code`,`name`,`price`,`tier_config`) VALUES (@code,@name,@price,@tiers); SELECT LAST_INSERT_ID();",
-            new { code = DbHelper.GenProductCode(db), name, price, tiers });
-        for (int i = 1; i <= cards; i++)
-            db.Execute("INSERT INTO `card` (`product_id`,`content`) VALUES (@id,@content)", new { id, content = $"{name}-卡{i}" });
-        return Get<ProductService>().GetById(id)!;
+        var product = new Product { Name = name, Price = price, TierConfig = tiers };
+        Get<ProductService>().Add(product);
+        Get<CardService>().BatchAdd(product.Id, string.Join("\n", Enumerable.Range(1, cards).Select(i => $"{name}-卡{i}")));
+        return Get<ProductService>().GetById(product.Id)!;
     }
 
     public void Dispose() => Factory.Dispose();
