@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Net;
 using System.Security.Cryptography;
 using AngleSharp.Dom;
 using Bunit;
@@ -65,6 +64,7 @@ public class AdminTests(ShopFixture shop)
         Assert.Equal("boss", Login.GetUsername((string)set[1]!));
         var log = shop.Get<AdminLogService>().GetLatest(1).Single();
         Assert.Equal(("boss", "登录成功", "10.1.2.3"), (log.Username, log.Action, log.Ip));
+        Assert.Contains("10.1.2.3", shop.Mail(ShopFixture.NotifyEmail, "后台登录提醒")!.HtmlBody);
     }
 
     [Fact]
@@ -364,23 +364,9 @@ public class AdminTests(ShopFixture shop)
     public async Task Update_download_keeps_a_package_whose_md5_matches_and_deletes_one_that_does_not()
     {
         var package = "quavevik update package"u8.ToArray();
-        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        using var server = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/" } };
-        server.Start();
-        _ = Task.Run(async () =>
-        {
-            while (server.IsListening)
-            {
-                var c = await server.GetContextAsync();
-                await c.Response.OutputStream.WriteAsync(package);
-                c.Response.Close();
-            }
-        });
+        using var server = ShopFixture.Serve(() => package, out var root);
         var updates = shop.Get<UpdateService>();
-        var url = $"http://127.0.0.1:{port}/pkg.zip";
+        var url = root + "pkg.zip";
         var version = "9." + Environment.ProcessId;
         var path = Path.Combine(Directory.GetCurrentDirectory(), "update", $"quavevik_v{version}.zip");
 
@@ -394,5 +380,39 @@ public class AdminTests(ShopFixture shop)
         Assert.Contains("MD5 校验通过", message);
         Assert.Equal(package, File.ReadAllBytes(path));
         File.Delete(path);
+    }
+
+    [Fact]
+    public async Task Settings_test_the_gateway_and_send_the_test_mail_through_the_stand_ins()
+    {
+        using var ctx = Browser(Login.Login("boss"));
+        var page = ctx.Render<Settings>();
+        Task Click(string text) => page.FindAll("button").Single(b => b.TextContent.Trim() == text).ClickAsync(new());
+        Field(page, "易支付网关地址").Input(ShopFixture.EpayGateway);
+        await Click("测试网关连通性");
+        Assert.Contains("连通正常（HTTP 200", page.Markup);
+
+        var to = $"test-mail-{Guid.NewGuid():N}@quavevik.test";
+        Field(page, "管理员通知邮箱（新订单通知接收）").Input(to);
+        Field(page, "邮箱密码/授权码").Input("wrong-pass");
+        await Click("发送测试邮件");
+        Assert.Contains("发送失败：", page.Markup);
+        Assert.Null(shop.Mail(to, "邮件测试", 0));
+
+        Field(page, "邮箱密码/授权码").Input(ShopFixture.SmtpPass);
+        await Click("发送测试邮件");
+        Assert.Contains("测试邮件已发送！", page.Markup);
+        Assert.Contains("测试邮件", shop.Mail(to, "邮件测试", 0)!.HtmlBody);
+        Settings.Set("epay_gateway", "");
+    }
+
+    [Fact]
+    public async Task Update_check_shows_the_licence_servers_refusal()
+    {
+        using var ctx = Browser();
+        var page = ctx.Render<Update>();
+        await Button(page.Find(".form-card"), "检测更新").ClickAsync(new());
+        Assert.Equal("检测失败（403）：本机授权替身：不予授权", page.Find(".form-actions span").TextContent);
+        Assert.DoesNotContain("下载更新包", page.Markup);
     }
 }

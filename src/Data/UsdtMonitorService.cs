@@ -70,7 +70,7 @@ namespace quavevik.Data
         }
 
         /// <summary>查询收款地址的 USDT 转账记录，与待支付订单匹配</summary>
-        private async System.Threading.Tasks.Task ScanAndMatch(string usdtAddress, System.Threading.CancellationToken ct)
+        internal async System.Threading.Tasks.Task ScanAndMatch(string usdtAddress, System.Threading.CancellationToken ct)
         {
             var pendingOrders = _orders.GetPendingUsdtOrders();
             if (pendingOrders.Count == 0) return;

@@ -39,19 +39,7 @@ namespace quavevik.Data
             {
                 try
                 {
-                    if (DbHelper.IsInstalled() && _settings.Get("usdt_rate_auto", "0") == "1")
-                    {
-                        var newRate = await FetchRateAsync(stoppingToken);
-                        if (newRate > 0)
-                        {
-                            _settings.Set("usdt_rate", newRate.ToString("0.00"));
-                            _logger.LogInformation("[汇率] 自动获取成功：1 USDT = {Rate} CNY", newRate.ToString("0.00"));
-                        }
-                        else
-                        {
-                            _logger.LogWarning("[汇率] 本次获取失败，保持手动汇率不变");
-                        }
-                    }
+                    await RunOnceAsync(stoppingToken);
                 }
                 catch (System.OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
                 catch (System.Exception ex)
@@ -62,6 +50,24 @@ namespace quavevik.Data
                 // 每 10 分钟获取一次
                 try { await System.Threading.Tasks.Task.Delay(System.TimeSpan.FromMinutes(10), stoppingToken); }
                 catch (System.OperationCanceledException) { break; }
+            }
+        }
+
+        /// <summary>一次刷新：开启 usdt_rate_auto 时获取汇率并写入 usdt_rate</summary>
+        internal async Task RunOnceAsync(CancellationToken stoppingToken)
+        {
+            if (DbHelper.IsInstalled() && _settings.Get("usdt_rate_auto", "0") == "1")
+            {
+                var newRate = await FetchRateAsync(stoppingToken);
+                if (newRate > 0)
+                {
+                    _settings.Set("usdt_rate", newRate.ToString("0.00"));
+                    _logger.LogInformation("[汇率] 自动获取成功：1 USDT = {Rate} CNY", newRate.ToString("0.00"));
+                }
+                else
+                {
+                    _logger.LogWarning("[汇率] 本次获取失败，保持手动汇率不变");
+                }
             }
         }
 
