@@ -361,6 +361,25 @@ public class AdminTests(ShopFixture shop)
     }
 
     [Fact]
+    public async Task Settings_save_with_the_default_entry_admin_and_refuse_a_reserved_one()
+    {
+        Settings.Set("admin_path", "admin");
+        using var ctx = Browser(Login.Login("boss"));
+        var page = ctx.Render<Settings>();
+        Task Save() => page.FindAll("button.btn-primary").Single(b => b.TextContent == "保存全部设置").ClickAsync(new());
+        Field(page, "站点名称").Input("默认入口小店");
+        await Save();
+        Assert.Equal("设置已保存！", page.Find(".alert-success").TextContent);
+        Assert.Equal(("默认入口小店", "admin"), (Settings.Get("site_name"), Settings.Get("admin_path")));
+
+        Field(page, "后台登录入口").Input("Install");
+        await Save();
+        Assert.Equal("该路径为系统保留路径，请更换", page.Find(".alert-error").TextContent);
+        Assert.Equal("admin", Settings.Get("admin_path"));
+        Settings.Set("site_name", "锦鲤发卡");
+    }
+
+    [Fact]
     public async Task Update_download_keeps_a_package_whose_md5_matches_and_deletes_one_that_does_not()
     {
         var package = "quavevik update package"u8.ToArray();

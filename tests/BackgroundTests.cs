@@ -144,4 +144,15 @@ public class BackgroundTests(ShopFixture shop)
         Assert.True(Orders.PaySuccess(orderNo).Ok);
         Assert.Contains("邮件商品-卡1", shop.Mail(buyer, "订单发货 " + orderNo)!.HtmlBody);
     }
+
+    [Fact]
+    public async Task Mail_from_a_sender_name_alone_goes_out_from_the_login_address()
+    {
+        var to = $"named-{Guid.NewGuid():N}@quavevik.test";
+        using var _ = Use(("smtp_from", "巴斯通知"));
+        Assert.True(await shop.Get<MailService>().SendAsync(to, "署名", "<p>hi</p>"));
+        var mail = shop.Mail(to, "署名")!;
+        Assert.Equal(("巴斯通知", ShopFixture.SmtpUser), (mail.From.Mailboxes.Single().Name, mail.From.Mailboxes.Single().Address));
+        Assert.Equal(ShopFixture.SmtpUser, mail.Headers["X-MailFrom"]);
+    }
 }

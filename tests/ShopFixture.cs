@@ -12,7 +12,7 @@ namespace quavevik.Tests;
 /// <summary>
 /// One shop for the whole run, joined by its own Program and pointed at the stand-ins that
 /// stubs/start runs on loopback. It starts uninstalled (the markers a previous run left are
-/// removed), answers GET / once, then is installed through InstallService into a fresh database,
+/// removed), answers GET / and GET /Error once, then is installed through InstallService into a fresh database,
 /// with the SMTP stand-in as its mail server, as /install does. Every later test runs behind
 /// that install.
 /// </summary>
@@ -20,7 +20,7 @@ public sealed class ShopFixture : IDisposable
 {
     public const string Database = "quavevik_test";
     public const string LicenseServer = "http://127.0.0.1:5101", EpayGateway = "http://127.0.0.1:5102", TronGrid = "http://127.0.0.1:5103";
-    public const string NotifyEmail = "boss@quavevik.test", SmtpPass = "mail-pass";
+    public const string NotifyEmail = "boss@quavevik.test", SmtpUser = "shop@quavevik.test", SmtpPass = "mail-pass";
     static readonly string MailDir = Path.Combine(Environment.GetEnvironmentVariable("QUAVEVIK_MAILDIR") ?? "/tmp/quavevik-mail", "new");
     readonly DateTime started = DateTime.UtcNow.AddSeconds(-1);
 
@@ -31,6 +31,7 @@ public sealed class ShopFixture : IDisposable
     public WebApplicationFactory<Program> Factory { get; }
     public InstallConfig Config { get; }
     public HttpResponseMessage RootBeforeInstall { get; }
+    public HttpResponseMessage ErrorPageBeforeInstall { get; }
     public (bool Ok, string Msg) InstallResult { get; }
 
     public ShopFixture()
@@ -50,11 +51,12 @@ public sealed class ShopFixture : IDisposable
         {
             DbHost = server.Server, DbPort = (int)server.Port, DbUser = server.UserID, DbPassword = server.Password,
             DbName = Database, AdminUser = "boss", AdminPass = "secret123",
-            SmtpHost = "127.0.0.1", SmtpPort = 2525, SmtpUser = "shop@quavevik.test", SmtpPass = SmtpPass, NotifyEmail = NotifyEmail,
+            SmtpHost = "127.0.0.1", SmtpPort = 2525, SmtpUser = SmtpUser, SmtpPass = SmtpPass, NotifyEmail = NotifyEmail,
         };
         Environment.SetEnvironmentVariable("CYREBEX_API_URL", LicenseServer);
         Factory = new WebApplicationFactory<Program>();
         RootBeforeInstall = Client().GetAsync("/").GetAwaiter().GetResult();
+        ErrorPageBeforeInstall = Client().GetAsync("/Error").GetAwaiter().GetResult();
         InstallResult = Get<InstallService>().Install(Config);
     }
 

@@ -15,6 +15,15 @@ public class StartAndInstallTests(ShopFixture shop)
     }
 
     [Fact]
+    public async Task Start_uninstalled_shop_shows_the_error_page_in_its_layout()
+    {
+        Assert.Equal(System.Net.HttpStatusCode.OK, shop.ErrorPageBeforeInstall.StatusCode);
+        var html = System.Net.WebUtility.HtmlDecode(await shop.ErrorPageBeforeInstall.Content.ReadAsStringAsync());
+        Assert.Contains("页面发生错误", html);
+        Assert.Contains("锦鲤发卡<span b-1q4xh4z3kl>· 系统</span>", html);
+    }
+
+    [Fact]
     public async Task Install_creates_schema_seed_admin_and_markers_then_the_licence_gate_holds()
     {
         Assert.True(shop.InstallResult.Ok, shop.InstallResult.Msg);

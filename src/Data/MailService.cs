@@ -40,10 +40,11 @@ namespace quavevik.Data
             return true;
         }
 
-        /// <summary>尝试解析发信人：支持 `xxx@qq.com` 或带昵称的 `昵称&lt;xxx@qq.com&gt;`。</summary>
-        private static MailboxAddress? ParseFrom(string from)
+        /// <summary>尝试解析发信人：支持 `xxx@qq.com`、带昵称的 `昵称&lt;xxx@qq.com&gt;`，或只填发件人名称（发信地址用登录邮箱 user）。</summary>
+        private static MailboxAddress? ParseFrom(string from, string user)
         {
             if (string.IsNullOrWhiteSpace(from)) return null;
+            if (!from.Contains('@') && IsValidEmail(user)) return new MailboxAddress(from.Trim(), user.Trim());
             if (MailboxAddress.TryParse(from, out var addr)) return addr;
             if (!IsValidEmail(from)) return null;
             return MailboxAddress.Parse(from);
@@ -66,7 +67,7 @@ namespace quavevik.Data
             var from = GetSetting("smtp_from");
 
             if (string.IsNullOrWhiteSpace(from)) from = user;
-            var fromAddr = ParseFrom(from);
+            var fromAddr = ParseFrom(from, user);
             if (fromAddr == null) return false;
 
             try
@@ -115,10 +116,10 @@ namespace quavevik.Data
             var user = GetSetting("smtp_user");
             var pass = GetSetting("smtp_pass");
 
-            // from: 用户可填纯邮箱或「昵称<邮箱>」形式
+            // from: 用户可填纯邮箱、「昵称<邮箱>」形式，或只填昵称
             var from = GetSetting("smtp_from");
             if (string.IsNullOrWhiteSpace(from)) from = user;
-            var fromAddr = ParseFrom(from);
+            var fromAddr = ParseFrom(from, user);
             if (fromAddr == null)
                 return (false, "发件邮箱未配置或格式无效（支持 xxx@qq.com 或 昵称<xxx@qq.com>）");
 

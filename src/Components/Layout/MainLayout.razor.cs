@@ -30,9 +30,11 @@ public class MainLayout : LayoutComponentBase
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         // Settings are read on every render, so a changed site name or footer text appears on the
-        // next render. The literals are the fallbacks when a setting is absent.
-        string siteName = _settings.Get("site_name", "锦鲤发卡");
-        string footerText = _settings.Get("footer_text", "锦鲤发卡系统");
+        // next render. The literals are the fallbacks when a setting is absent, and before install,
+        // when there is no database yet (the error page shows then too).
+        bool installed = DbHelper.IsInstalled();
+        string siteName = installed ? _settings.Get("site_name", "锦鲤发卡") : "锦鲤发卡";
+        string footerText = installed ? _settings.Get("footer_text", "锦鲤发卡系统") : "锦鲤发卡系统";
 
         __builder.OpenElement(0, "header");
         __builder.AddAttribute(1, "class", "site-header");

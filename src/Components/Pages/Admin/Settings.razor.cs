@@ -1503,9 +1503,9 @@ public class Settings : ComponentBase
         // name fail, and nothing has been written at this point.
         if (!System.Text.RegularExpressions.Regex.IsMatch(ap, @"^[A-Za-z0-9_\-]{2,30}$"))
         { error = "后台入口仅限字母、数字、下划线、短横线，长度 2-30 位"; saving = false; return; }
-        // 与系统路由（/admin、/install、/api 等）冲突的保留路径，不允许改
-        var reserved = new[] { "admin", "install", "api", "error", "_blazor", "not-found" };
-        // The match ignores case, so "Admin" or "API" is rejected too.
+        // 与系统路由（/install、/api 等）冲突的保留路径，不允许改；默认入口 admin 可保存
+        var reserved = new[] { "install", "api", "error", "_blazor", "not-found" };
+        // The match ignores case, so "Install" or "API" is rejected too.
         if (reserved.Contains(ap, StringComparer.OrdinalIgnoreCase))
         { error = "该路径为系统保留路径，请更换"; saving = false; return; }
 
