@@ -39,6 +39,9 @@ public class AdminTests(ShopFixture shop)
     static IElement Field<T>(IRenderedComponent<T> page, string label) where T : IComponent =>
         page.FindAll(".form-group").Single(g => g.QuerySelector("label")?.TextContent.Trim() == label).QuerySelector("input, textarea, select")!;
 
+    static Task Save(IRenderedComponent<Settings> page) =>
+        page.FindAll("button.btn-primary").Single(b => b.TextContent == "保存全部设置").ClickAsync(new());
+
     [Fact]
     public async Task Login_needs_the_captcha_and_the_password_and_keeps_a_token()
     {
@@ -323,23 +326,22 @@ public class AdminTests(ShopFixture shop)
         var otherDevice = Login.Login("boss");
         using var ctx = Browser(token);
         var page = ctx.Render<Settings>();
-        Task Save() => page.FindAll("button.btn-primary").Single(b => b.TextContent == "保存全部设置").ClickAsync(new());
         Field(page, "后台登录入口").Input("/shop-door");
         Button(page.Find(".icon-quick"), "[鱼]").Click();
         page.FindAll(".theme-card")[1].Click();
-        await Save();
+        await Save(page);
         Assert.Equal("设置已保存！", page.Find(".alert-success").TextContent);
         Assert.Equal(("shop-door", "[鱼]", "2"), (Settings.Get("admin_path"), Settings.Get("site_icon"), Settings.Get("theme_active")));
 
         Field(page, "原密码").Input("not-it");
         Field(page, "新密码").Input("brand-new");
         Field(page, "确认新密码").Input("brand-new");
-        await Save();
+        await Save(page);
         Assert.Equal("原密码错误", page.Find(".alert-error").TextContent);
         Assert.True(Login.IsValid(token));
 
         Field(page, "原密码").Input("secret123");
-        await Save();
+        await Save(page);
         Assert.StartsWith("密码修改成功", page.Find(".alert-success").TextContent);
         Assert.False(Login.IsValid(token) || Login.IsValid(otherDevice));
         Assert.True(shop.Get<AdminService>().ChangePassword("boss", "brand-new", "secret123"));
@@ -366,14 +368,13 @@ public class AdminTests(ShopFixture shop)
         Settings.Set("admin_path", "admin");
         using var ctx = Browser(Login.Login("boss"));
         var page = ctx.Render<Settings>();
-        Task Save() => page.FindAll("button.btn-primary").Single(b => b.TextContent == "保存全部设置").ClickAsync(new());
         Field(page, "站点名称").Input("默认入口小店");
-        await Save();
+        await Save(page);
         Assert.Equal("设置已保存！", page.Find(".alert-success").TextContent);
         Assert.Equal(("默认入口小店", "admin"), (Settings.Get("site_name"), Settings.Get("admin_path")));
 
         Field(page, "后台登录入口").Input("Install");
-        await Save();
+        await Save(page);
         Assert.Equal("该路径为系统保留路径，请更换", page.Find(".alert-error").TextContent);
         Assert.Equal("admin", Settings.Get("admin_path"));
         Settings.Set("site_name", "锦鲤发卡");
