@@ -50,12 +50,14 @@ public class AdminTests(ShopFixture shop)
         var page = ctx.Render<AdminLogin>();
         page.FindAll("input.text-input")[0].Input("boss");
         page.FindAll("input.text-input")[1].Input("wrong-pass");
-        page.FindAll("input.text-input")[2].Input(ShopFixture.CaptchaText(page.Find(".captcha-img")));
+        var solved = ShopFixture.CaptchaText(page.Find(".captcha-img"));
+        page.FindAll("input.text-input")[2].Input(solved);
         await page.Find(".login-btn").ClickAsync(new());
         Assert.Equal("用户名或密码错误", page.Find(".alert-error").TextContent);
 
+        // A solved captcha is spent by the failed password: it does not let a second one through.
         page.FindAll("input.text-input")[1].Input("secret123");
-        page.FindAll("input.text-input")[2].Input("0000");
+        page.FindAll("input.text-input")[2].Input(solved);
         await page.Find(".login-btn").ClickAsync(new());
         Assert.Equal("验证码错误或已过期，请重新输入", page.Find(".alert-error").TextContent);
 
@@ -395,6 +397,8 @@ public class AdminTests(ShopFixture shop)
         Assert.Contains("MD5 校验不匹配", message);
         Assert.False(File.Exists(path));
 
+        // A package cut short by an earlier download is fetched again, not taken as ready.
+        File.WriteAllBytes(path, package[..5]);
         (ok, message) = await updates.DownloadAsync(url, version, Convert.ToHexString(MD5.HashData(package)));
         Assert.True(ok, message);
         Assert.Contains("MD5 校验通过", message);

@@ -154,5 +154,10 @@ public class BackgroundTests(ShopFixture shop)
         var mail = shop.Mail(to, "署名")!;
         Assert.Equal(("巴斯通知", ShopFixture.SmtpUser), (mail.From.Mailboxes.Single().Name, mail.From.Mailboxes.Single().Address));
         Assert.Equal(ShopFixture.SmtpUser, mail.Headers["X-MailFrom"]);
+
+        // A sender that looks like an address but does not parse is refused, not thrown.
+        Settings.Set("smtp_from", "巴斯 shop@quavevik.test");
+        Assert.False(await shop.Get<MailService>().SendAsync(to, "署名", "<p>hi</p>"));
+        Assert.StartsWith("发件邮箱未配置或格式无效", (await shop.Get<MailService>().SendTestAsync(to)).Message);
     }
 }

@@ -166,6 +166,26 @@ public class StorefrontTests(ShopFixture shop)
     }
 
     [Fact]
+    public async Task Two_orders_paid_at_the_same_time_get_different_cards()
+    {
+        var product = shop.AddProduct("并发商品", 5m, 2);
+        var orderNos = new[] { "one@example.com", "two@example.com" }.Select(c => Orders.Create(product.Id, 1, c, "usdt").OrderNo!).ToArray();
+        // The first card is held while both payments reach it, so both take their cards at once.
+        using var db = shop.Db();
+        using (var hold = db.BeginTransaction())
+        {
+            db.Execute("SELECT `id` FROM `card` WHERE `product_id`=@id ORDER BY `id` LIMIT 1 FOR UPDATE", new { id = product.Id }, hold);
+            var paying = orderNos.Select(no => Task.Run(() => Orders.PaySuccess(no))).ToArray();
+            for (var i = 0; i < 200 && db.ExecuteScalar<int>("SELECT COUNT(*) FROM information_schema.INNODB_TRX WHERE `trx_state`='LOCK WAIT'", transaction: hold) < 2; i++)
+                await Task.Delay(50);
+            hold.Commit();
+            Assert.All(await Task.WhenAll(paying), r => Assert.True(r.Ok));
+        }
+        var cards = orderNos.Select(no => Orders.GetByOrderNo(no)!.CardInfo).ToArray();
+        Assert.Equal(new[] { "并发商品-卡1", "并发商品-卡2" }, cards.Select(c => c!.Split('\n')[1]).Order());
+    }
+
+    [Fact]
     public void Result_shows_the_card_keys_of_a_shipped_order_and_waits_on_a_pending_one()
     {
         var product = shop.AddProduct("结果商品", 5m, 2);

@@ -47,7 +47,7 @@ namespace quavevik.Data
             if (!from.Contains('@') && IsValidEmail(user)) return new MailboxAddress(from.Trim(), user.Trim());
             if (MailboxAddress.TryParse(from, out var addr)) return addr;
             if (!IsValidEmail(from)) return null;
-            return MailboxAddress.Parse(from);
+            try { return MailboxAddress.Parse(from); } catch (ParseException) { return null; }
         }
 
         /// <summary>

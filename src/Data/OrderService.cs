@@ -200,8 +200,8 @@ public class OrderService
 
     private static (bool ok, string? err, string? cardInfo) AllocateCards(MySqlConnection conn, MySqlTransaction tx, Order o)
     {
-        // 取出对应数量的可售卡密
-        var cards = conn.Query<Card>("SELECT * FROM `card` WHERE `product_id`=@productId AND `is_sold`=0 ORDER BY `id` ASC LIMIT @qty",
+        // 取出对应数量的可售卡密（FOR UPDATE：同时发货的另一订单等本事务提交，取不到同一张）
+        var cards = conn.Query<Card>("SELECT * FROM `card` WHERE `product_id`=@productId AND `is_sold`=0 ORDER BY `id` ASC LIMIT @qty FOR UPDATE",
             new { productId = o.ProductId, qty = o.Quantity }, tx).ToList();
         if (cards.Count < o.Quantity) return (false, "库存不足，无法发货，请联系管理员", null);
 

@@ -257,7 +257,11 @@ public class PayService
             return (false, "订单状态不允许确认");
         }
 
-        conn.Execute("UPDATE `orders` SET `status`='paid', `paid_at`=@paidAt WHERE `id`=@id", new { id = orderId, paidAt = BeijingTime.Now });
+        // The status is checked again in the update, so an order paid or cancelled meanwhile stays as it is.
+        if (conn.Execute("UPDATE `orders` SET `status`='paid', `paid_at`=@paidAt WHERE `id`=@id AND `status`='pending'", new { id = orderId, paidAt = BeijingTime.Now }) == 0)
+        {
+            return (false, "订单状态不允许确认");
+        }
         return (true, "");
     }
 

@@ -79,8 +79,8 @@ public class UpdateService
             var fileName = $"quavevik_v{version}.zip";
             var filePath = Path.Combine(updateDir, fileName);
 
-            // 已存在则跳过
-            if (File.Exists(filePath))
+            // 已存在且 MD5 相符（或未给 MD5）则跳过；中断留下的残缺包重新下载
+            if (File.Exists(filePath) && (string.IsNullOrWhiteSpace(md5) || string.Equals(ComputeFileMd5(filePath), md5, StringComparison.OrdinalIgnoreCase)))
             {
                 return (true, $"更新包已存在：{filePath}");
             }

@@ -177,7 +177,7 @@ public class Install : ComponentBase
                 "上一步", EventCallback.Factory.Create<MouseEventArgs>(this, PrevStep));
             builder.AddMarkupContent(93, "<div style=\"flex:1\"></div>");
             ActionButton(builder, 94, "background:#fff;color:var(--text-muted);border:1.5px solid var(--border);",
-                "跳过此步", EventCallback.Factory.Create<MouseEventArgs>(this, () => DoInstall()));
+                "跳过此步", EventCallback.Factory.Create<MouseEventArgs>(this, () => DoInstall()), installing);
             ActionButton(builder, 95, null, installing ? "安装中..." : "开始安装",
                 EventCallback.Factory.Create<MouseEventArgs>(this, DoInstall), installing);
             builder.CloseElement();

@@ -397,7 +397,9 @@ public class Pay : ComponentBase, IDisposable
         if (firstRender && order?.Status == "pending")
         {
             // 倒计时器
-            timer = new Timer(_ =>
+            // Each tick runs on the renderer's dispatcher, so ticks never overlap each other or a
+            // render.
+            timer = new Timer(_ => InvokeAsync(() =>
             {
                 countdown--;
                 // The timer is disposed before cancelling so later ticks stop decrementing. A tick
@@ -416,8 +418,8 @@ public class Pay : ComponentBase, IDisposable
                         error = "订单已超时关闭，请重新下单。";
                     }
                 }
-                InvokeAsync(StateHasChanged);
-            }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+                StateHasChanged();
+            }), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         }
     }
 

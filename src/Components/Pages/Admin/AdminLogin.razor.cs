@@ -301,7 +301,8 @@ public class AdminLogin : ComponentBase
         if (!ok)
         {
             // Failed attempts are logged with the trimmed name and the captured IP. The captcha is
-            // not regenerated on a credential failure.
+            // replaced, so one solved image allows one password try.
+            GenerateCaptcha();
             Logs.Add(username.Trim(), "登录失败", "用户名或密码错误", loginIp);
             error = "用户名或密码错误"; return;
         }

@@ -312,10 +312,10 @@ namespace quavevik.Components.Pages.Admin
             Settings.Set("popup_enabled", popupEnabled ? "1" : "0");
             // 弹窗间隔：不小于 0 的数字，0 表示每次刷新都弹
             if (int.TryParse(popupInterval, out int iv) && iv >= 0) Settings.Set("popup_interval", iv.ToString());
-            else popupInterval = "0";
+            else popupInterval = Settings.Get("popup_interval", "0");
             // The success message is set in every case, including when the interval was rejected.
-            // For example, input "-5" or "abc" leaves the stored interval as it was and shows 0 in
-            // the field.
+            // For example, input "-5" or "abc" leaves the stored interval as it was and shows it
+            // again in the field.
             popupMsg = "弹窗公告已保存";
         }
         private async Task Delete(int id)

@@ -57,8 +57,9 @@ public partial class ProductEdit
             // quantities above 999 are skipped.
             if (!int.TryParse(p[0].Trim(), out var qty) || qty < 2 || qty > 999) continue;
             // Only a factor strictly between 0 and 1 is a discount, so 0.9 means 10% off; 0 and 1
-            // are both dropped.
-            if (!decimal.TryParse(p[1].Trim(), out var d) || d <= 0 || d >= 1) continue;
+            // are both dropped. The check runs on the two decimals that are stored, so 0.999 is
+            // dropped as 1.
+            if (!decimal.TryParse(p[1].Trim(), out var d) || (d = Math.Round(d, 2, MidpointRounding.AwayFromZero)) <= 0 || d >= 1) continue;
             // Invariant culture keeps a dot decimal in the JSON, so "3#0.9" becomes
             // {"qty":3,"discount":0.9} on any server locale.
             items.Add($"{{\"qty\":{qty},\"discount\":{d.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture)}}}");
