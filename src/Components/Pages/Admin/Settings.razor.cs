@@ -325,7 +325,7 @@ public class Settings : ComponentBase
         builder.AddAttribute(129, "class", "theme-grid");
         // There are exactly three theme slots. The ids 1–3 here must match GetCss, SetCss and the
         // loops in OnInitializedAsync and SaveAll.
-        for (var i = 1; i <= 3; i++)
+        for (var i = 1; i <= ThemeService.TemplateCount; i++)
         {
             // The loop variable is copied because a for-loop variable is shared across iterations.
             // A lambda capturing i would see 4 after the loop and select a theme that does not
@@ -1233,9 +1233,8 @@ public class Settings : ComponentBase
         // share the progress fields and the single timer.
         if (isUploadingBg) return;
         var file = e.File;
-        // 5 * 1024 * 1024 = 5,242,880 bytes. The same figure is passed to OpenReadStream below,
-        // and the two must change together.
-        if (file.Size > 5 * 1024 * 1024) { error = "图片不能超过 5MB"; return; }
+        // The limit SiteBackgroundService names; OpenReadStream below is given the same one.
+        if (file.Size > SiteBackgroundService.MaxUploadBytes) { error = "图片不能超过 5MB"; return; }
         // The content type comes from the browser. A missing type counts as empty and is rejected.
         if (!(file.ContentType ?? "").StartsWith("image/")) { error = "请选择图片文件"; return; }
         // Old messages and the previous summary are cleared only after validation passes. A
@@ -1255,7 +1254,7 @@ public class Settings : ComponentBase
         {
             // The explicit cap is needed because OpenReadStream's default limit is far smaller
             // than 5 MB and would throw for larger images.
-            using var stream = file.OpenReadStream(5 * 1024 * 1024);
+            using var stream = file.OpenReadStream(SiteBackgroundService.MaxUploadBytes);
             // The callback receives a running total, not a delta, so it is stored with Exchange
             // rather than added.
             var (ok, err, path) = await BgSvc.UploadAndApplyAsync(stream, file.Name, n => Interlocked.Exchange(ref uploadedBytes, n));
@@ -1461,7 +1460,7 @@ public class Settings : ComponentBase
         bgImage = bgImg; bgEnabled = bgOn; bgTransparent = bgTr; bgAlpha = bgA;
         // themeActive indexes themeNames, so the value must fall in 1–3 for the render to work.
         themeActive = ThemeService.ActiveId(SettingsSvc);
-        for (int id = 1; id <= 3; id++)
+        for (int id = 1; id <= ThemeService.TemplateCount; id++)
         {
             var n = SettingsSvc.Get(ThemeService.NameKey(id), "");
             // A blank stored name is shown as the default name. SaveAll does the same, so a blank
@@ -1551,7 +1550,7 @@ public class Settings : ComponentBase
 
         // 主题模板（3套可切换，各自独立保存）
         SettingsSvc.Set("theme_active", themeActive.ToString());
-        for (int id = 1; id <= 3; id++)
+        for (int id = 1; id <= ThemeService.TemplateCount; id++)
         {
             var n = (themeNames[id - 1] ?? "").Trim();
             // A null or blank name is replaced by the default name, so every slot always has a
