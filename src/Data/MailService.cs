@@ -224,8 +224,7 @@ namespace quavevik.Data
                        $"<pre style='background:#f5f5f5;padding:12px;border-radius:6px;'>{WebUtility.HtmlEncode(cardInfo)}</pre>" +
                        $"<p>请妥善保管卡密信息。</p>";
 
-            var ok = await SendAsync(to, SiteName + " - 订单发货 " + orderNo, body);
-            return ok;
+            return await SendAsync(to, SiteName + " - 订单发货 " + orderNo, body);
         }
     }
 }

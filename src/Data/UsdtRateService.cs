@@ -102,10 +102,9 @@ namespace quavevik.Data
             if (v4 > 0) return v4;
 
             // 5) CoinGecko（国际，兜底）
-            var v5 = await TryChannelAsync("CoinGecko", () => ParseJsonPathAsync(client,
+            return await TryChannelAsync("CoinGecko", () => ParseJsonPathAsync(client,
                 "https://api.coingecko.com/api/v3/simple/price?ids=tether&vs_currencies=cny",
                 ct, "tether", "cny"));
-            return v5;
         }
 
         private async Task<double> TryChannelAsync(string name, Func<Task<double>> fetch)
